@@ -1,0 +1,13 @@
+namespace HyperBoyFlasher.Log.Model
+{
+    public enum LogType
+    {
+        /// <summary>
+        /// None is the default value, so an unassigned LogType reads as None.
+        /// </summary>
+        None,
+        Success,
+        Error,
+        Warning
+    }
+}

@@ -1,0 +1,9 @@
+namespace HyperBoyCli.Serial.Exception
+{
+    public class TooManyRetriesException : System.Exception
+    {
+        public TooManyRetriesException()
+        {
+        }
+    }
+}
