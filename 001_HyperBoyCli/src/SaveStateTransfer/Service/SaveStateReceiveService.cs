@@ -11,7 +11,6 @@ using HyperBoyCli.SaveStateTransfer.Exception;
 using HyperBoyCli.Serial.Callback;
 using HyperBoyCli.Serial.Exception;
 using HyperBoyCli.Serial.Service;
-using HyperBoyCli.Util;
 using HyperBoyFlasher.Log.Model;
 using FirmwareVersionUtil = FlashCardDetector.Util.FirmwareVersionUtil;
 
