@@ -191,7 +191,7 @@ namespace HyperBoyCli.FlashTransfer.Service
             if (File.Exists(filePath))
             {
                 var bytes = File.ReadAllBytes(filePath);
-                return new FlashTransferFile(filePath, bytes);
+                return new FlashTransferFile(filePath, bytes) {NameWithoutExtension = Path.GetFileNameWithoutExtension(filePath)};
             }
 
             // A missing file yields null, and StartTransfer then does nothing at all, with no
@@ -476,9 +476,10 @@ namespace HyperBoyCli.FlashTransfer.Service
         {
             if (!_isVerbose)
             {
-                // Scales to 20 '#' marks, e.g. page 9 of MaxPage 19 gives (10*20)/20 = 10. Only
-                // newly earned marks are printed.
-                int progressBars = ((_currentTransferFile.CurrentPage + 1) * 20) / (_currentTransferFile.MaxPage + 1);
+                // Scales to 20 '#' marks. This runs after IncreaseCurrentPage, so CurrentPage counts
+                // the pages done, e.g. 10 of MaxPage 19 gives (10*20)/20 = 10. Only newly earned
+                // marks are printed.
+                int progressBars = (_currentTransferFile.CurrentPage * 20) / (_currentTransferFile.MaxPage + 1);
 
                 while (progressBars > _lastProgress)
                 {
@@ -533,8 +534,8 @@ namespace HyperBoyCli.FlashTransfer.Service
         {
             if (_currentTransferFile.State == FlashTransferState.WaitingForPageIndex)
             {
-                // Integer division; a single-page file with MaxPage 0 would divide by zero here.
-                var percentage = (int) (100 * _currentTransferFile.CurrentPage / _currentTransferFile.MaxPage);
+                // Integer division; a single-page file (MaxPage 0) divides by 1 instead of zero.
+                var percentage = (int) (100 * _currentTransferFile.CurrentPage / Math.Max(1, _currentTransferFile.MaxPage));
                 foreach (var callback in _flashTransferCallbacks)
                 {
                     callback.FlashTransferPercentageChanged(percentage);

@@ -315,10 +315,9 @@ namespace HyperBoyCli.SaveStateTransfer.Service {
         }
 
         private void HandlePercentageChanged(SaveStateTransmitFile transferFile) {
-            // This runs after CurrentPage is incremented, so the final call reports more than 100.
-            // With MaxPage 7, the last call gives 800/7 = 114. If MaxPage is 0, this divides by
-            // zero.
-            var percentage = (100 * transferFile.CurrentPage) / transferFile.MaxPage; 
+            // This runs after CurrentPage is incremented, so it counts the pages sent. With MaxPage
+            // 7, the last call gives 800/8 = 100.
+            var percentage = (100 * transferFile.CurrentPage) / (transferFile.MaxPage + 1);
             foreach (var flashTransferCallback in _flashTransferCallbacks) {
                 flashTransferCallback.FlashTransferPercentageChanged(percentage);
             }
