@@ -10,7 +10,7 @@ namespace HyperBoyFlasher.Log
     /// </summary>
     internal class ConsoleLogService : ILogOutputCallback
     {
-        public void LogText(string text, LogType logType = LogType.Default)
+        public void LogText(string text, LogType logType = LogType.None)
         {
             System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
@@ -18,7 +18,7 @@ namespace HyperBoyFlasher.Log
             }));
         }
 
-        public void LogLine(string text, LogType logType = LogType.Default)
+        public void LogLine(string text, LogType logType = LogType.None)
         {
             System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {

@@ -2,11 +2,12 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
+using HyperBoyCli.Log.Callback;
 using HyperBoyFlasher.Log.Handler;
 
 namespace HyperBoyFlasher.Log.Window
 {
-    public partial class LogWindow : ILogWindowHandler
+    public partial class LogWindow : ILogWindowHandler, ILogOutputCallback
     {
         private Color _errorColor = Colors.Red;
         private Color _normalColor = Colors.White;
@@ -18,7 +19,7 @@ namespace HyperBoyFlasher.Log.Window
             InitializeComponent();
         }
 
-        public void LogLine(string text, Model.LogType logType = Model.LogType.Default)
+        public void LogLine(string text, Model.LogType logType = Model.LogType.None)
         {
             if (text != null)
             {
@@ -41,7 +42,7 @@ namespace HyperBoyFlasher.Log.Window
         /// Appends at the document end on the UI thread; safe to call from any thread. Null text is
         /// dropped.
         /// </summary>
-        public void LogText(string text, Model.LogType logType = Model.LogType.Default)
+        public void LogText(string text, Model.LogType logType = Model.LogType.None)
         {
             System.Windows.Application.Current.Dispatcher.BeginInvoke(new System.Action(() =>
             {
@@ -79,12 +80,12 @@ namespace HyperBoyFlasher.Log.Window
         }
 
         /// <summary>
-        /// An explicit log type wins; only Default falls back to scanning the text for keywords.
+        /// An explicit log type wins; only None falls back to scanning the text for keywords.
         /// </summary>
         private string GetColorName(string text, Model.LogType logType)
         {
             string colorName;
-            if (logType != Model.LogType.Default)
+            if (logType != Model.LogType.None)
             {
                 colorName = GetColorNameByLogType(logType);
             }

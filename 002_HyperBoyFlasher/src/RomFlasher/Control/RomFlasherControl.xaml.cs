@@ -53,7 +53,7 @@ namespace HyperBoyFlasher.RomFlasher.Control
         private void ButtonFlashRom_OnClick(object sender, RoutedEventArgs e)
         {
             FlashTransferPercentageChanged(0);
-            FlashTransferProgressChanged(FlashTransferProgress.ConnectingSerialProgress);
+            FlashTransferProgressChanged(FlashTransferProgress.Connecting);
 
             _romFlasherService.FlashRom(_currentRomPath);
         }
@@ -83,16 +83,16 @@ namespace HyperBoyFlasher.RomFlasher.Control
 
             switch (state)
             {
-                case FlashTransferProgress.SearchUsbDeviceProgress:
+                case FlashTransferProgress.Searching:
                     statusText = Properties.Resources.Text_SearchingForHyperBoy;
                     break;
-                case FlashTransferProgress.ErasingProgress:
+                case FlashTransferProgress.Erasing:
                     statusText = Properties.Resources.Text_Erasing;
                     break;
-                case FlashTransferProgress.ConnectingSerialProgress:
+                case FlashTransferProgress.Connecting:
                     statusText = Properties.Resources.Text_Connecting;
                     break;
-                case FlashTransferProgress.FlashingProgress:
+                case FlashTransferProgress.Flashing:
                     statusText = Properties.Resources.Text_Flashing;
                     break;
                 case FlashTransferProgress.Done:
@@ -124,10 +124,10 @@ namespace HyperBoyFlasher.RomFlasher.Control
         {
             switch (state)
             {
-                case FlashTransferProgress.ConnectingSerialProgress:
-                case FlashTransferProgress.ErasingProgress:
-                case FlashTransferProgress.FlashingProgress:
-                case FlashTransferProgress.SearchUsbDeviceProgress:
+                case FlashTransferProgress.Connecting:
+                case FlashTransferProgress.Erasing:
+                case FlashTransferProgress.Flashing:
+                case FlashTransferProgress.Searching:
                     UpdateSpinner.IsEnabled = true;
                     break;
                 case FlashTransferProgress.Done:
@@ -147,10 +147,10 @@ namespace HyperBoyFlasher.RomFlasher.Control
         {
             switch (state)
             {
-                case FlashTransferProgress.ConnectingSerialProgress:
-                case FlashTransferProgress.ErasingProgress:
-                case FlashTransferProgress.FlashingProgress:
-                case FlashTransferProgress.SearchUsbDeviceProgress:
+                case FlashTransferProgress.Connecting:
+                case FlashTransferProgress.Erasing:
+                case FlashTransferProgress.Flashing:
+                case FlashTransferProgress.Searching:
                     ButtonFlashRom.IsEnabled = false;
                     ButtonCancel.IsEnabled = false;
                     break;
@@ -165,23 +165,23 @@ namespace HyperBoyFlasher.RomFlasher.Control
         }
 
         /// <summary>
-        /// The percentage is visible only during FlashingProgress. Unlisted states keep its current
+        /// The percentage is visible only during Flashing. Unlisted states keep its current
         /// visibility.
         /// </summary>
         private void UpdatePercentage(FlashTransferProgress state)
         {
             switch (state)
             {
-                case FlashTransferProgress.ConnectingSerialProgress:
-                case FlashTransferProgress.ErasingProgress:
+                case FlashTransferProgress.Connecting:
+                case FlashTransferProgress.Erasing:
                 case FlashTransferProgress.Done:
                 case FlashTransferProgress.ConnectionError:
                 case FlashTransferProgress.NoHyperBoyFound:
                 case FlashTransferProgress.FileNotFound:
-                case FlashTransferProgress.SearchUsbDeviceProgress:
+                case FlashTransferProgress.Searching:
                     TextBlockFlashPercent.Visibility = Visibility.Hidden;
                     break;
-                case FlashTransferProgress.FlashingProgress:
+                case FlashTransferProgress.Flashing:
                     TextBlockFlashPercent.Visibility = Visibility.Visible;
                     break;
             }

@@ -46,7 +46,7 @@ namespace HyperBoyFlasher.RomFlasher.Service
         /// </summary>
         public async void FlashRom(string currentRomPath)
         {
-            _flashTransferCallback.FlashTransferProgressChanged(FlashTransferProgress.SearchUsbDeviceProgress);
+            _flashTransferCallback.FlashTransferProgressChanged(FlashTransferProgress.Searching);
 
             var flashCard = await SearchHyperBoyAsync();
             // The file is checked only after the search, so a missing file is still reported after

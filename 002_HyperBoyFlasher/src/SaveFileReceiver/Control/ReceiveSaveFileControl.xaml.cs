@@ -53,7 +53,7 @@ namespace HyperBoyFlasher.SaveFileReceiver.Control
         private void ButtonReceiveSaveFile_OnClick(object sender, RoutedEventArgs e)
         {
             FlashTransferPercentageChanged(0);
-            FlashTransferProgressChanged(FlashTransferProgress.ConnectingSerialProgress);
+            FlashTransferProgressChanged(FlashTransferProgress.Connecting);
             _receiveSaveStateService.ReceiveSaveFile(_currentPath);
         }
 
@@ -92,10 +92,10 @@ namespace HyperBoyFlasher.SaveFileReceiver.Control
         {
             switch (state)
             {
-                case FlashTransferProgress.ConnectingSerialProgress:
-                case FlashTransferProgress.ErasingProgress:
-                case FlashTransferProgress.FlashingProgress:
-                case FlashTransferProgress.SearchUsbDeviceProgress:
+                case FlashTransferProgress.Connecting:
+                case FlashTransferProgress.Erasing:
+                case FlashTransferProgress.Flashing:
+                case FlashTransferProgress.Searching:
                     UpdateSpinner.IsEnabled = true;
                     break;
                 case FlashTransferProgress.Done:
@@ -116,10 +116,10 @@ namespace HyperBoyFlasher.SaveFileReceiver.Control
         {
             switch (state)
             {
-                case FlashTransferProgress.ConnectingSerialProgress:
-                case FlashTransferProgress.ErasingProgress:
-                case FlashTransferProgress.FlashingProgress:
-                case FlashTransferProgress.SearchUsbDeviceProgress:
+                case FlashTransferProgress.Connecting:
+                case FlashTransferProgress.Erasing:
+                case FlashTransferProgress.Flashing:
+                case FlashTransferProgress.Searching:
                     ButtonReceiveSaveFile.IsEnabled = false;
                     ButtonCancel.IsEnabled = false;
                     break;
@@ -142,24 +142,24 @@ namespace HyperBoyFlasher.SaveFileReceiver.Control
         {
             switch (state)
             {
-                case FlashTransferProgress.ConnectingSerialProgress:
-                case FlashTransferProgress.ErasingProgress:
+                case FlashTransferProgress.Connecting:
+                case FlashTransferProgress.Erasing:
                 case FlashTransferProgress.Done:
                 case FlashTransferProgress.ConnectionError:
                 case FlashTransferProgress.NoHyperBoyFound:
                 case FlashTransferProgress.FileNotFound:
-                case FlashTransferProgress.SearchUsbDeviceProgress:
+                case FlashTransferProgress.Searching:
                 case FlashTransferProgress.LegacyFirmware:
                     TextBlockTransferPercent.Visibility = Visibility.Hidden;
                     break;
-                case FlashTransferProgress.FlashingProgress:
+                case FlashTransferProgress.Flashing:
                     TextBlockTransferPercent.Visibility = Visibility.Visible;
                     break;
             }
         }
 
         /// <summary>
-        /// A state with no case gives an empty status text. FlashingProgress shows the receiving
+        /// A state with no case gives an empty status text. Flashing shows the receiving
         /// text here because this control only receives.
         /// </summary>
         private static string GetStatusText(FlashTransferProgress state)
@@ -168,16 +168,16 @@ namespace HyperBoyFlasher.SaveFileReceiver.Control
 
             switch (state)
             {
-                case FlashTransferProgress.SearchUsbDeviceProgress:
+                case FlashTransferProgress.Searching:
                     statusText = Properties.Resources.Text_SearchingForHyperBoy;
                     break;
-                case FlashTransferProgress.ErasingProgress:
+                case FlashTransferProgress.Erasing:
                     statusText = Properties.Resources.Text_Erasing;
                     break;
-                case FlashTransferProgress.ConnectingSerialProgress:
+                case FlashTransferProgress.Connecting:
                     statusText = Properties.Resources.Text_Connecting;
                     break;
-                case FlashTransferProgress.FlashingProgress:
+                case FlashTransferProgress.Flashing:
                     statusText = Properties.Resources.Text_Receiving;
                     break;
                 case FlashTransferProgress.Done:

@@ -47,7 +47,7 @@ namespace HyperBoyFlasher.SaveFileReceiver.Service
         /// </summary>
         public async void ReceiveSaveFile(string filePath)
         {
-            _flashTransferCallback.FlashTransferProgressChanged(FlashTransferProgress.SearchUsbDeviceProgress);
+            _flashTransferCallback.FlashTransferProgressChanged(FlashTransferProgress.Searching);
 
             var flashCard = await SearchHyperBoyAsync();
             if (flashCard != null)

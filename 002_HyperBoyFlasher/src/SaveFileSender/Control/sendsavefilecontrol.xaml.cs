@@ -39,7 +39,7 @@ namespace HyperBoyFlasher.SaveFileSender.Control
         }
 
         /// <summary>
-        /// Set by SetSaveFile; may be null, in which case the service reports ErrorFileNotFound
+        /// Set by SetSaveFile; may be null, in which case the service reports FileNotFound
         /// once a card is found.
         /// </summary>
         private string _currentPath;
@@ -48,7 +48,7 @@ namespace HyperBoyFlasher.SaveFileSender.Control
             // Resets the percentage and shows the connecting state before the async send starts,
             // so a previous run's numbers are not shown.
             FlashTransferPercentageChanged(0);
-            FlashTransferProgressChanged(FlashTransferProgress.StageConnecting);
+            FlashTransferProgressChanged(FlashTransferProgress.Connecting);
             _sendSaveStateService.SendSaveFile(_currentPath);
         }
 
@@ -85,18 +85,18 @@ namespace HyperBoyFlasher.SaveFileSender.Control
         {
             switch (state)
             {
-                case FlashTransferProgress.StageConnecting:
-                case FlashTransferProgress.StageErasing:
-                case FlashTransferProgress.StageTransferring:
-                case FlashTransferProgress.StageSearchingHyperBoy:
+                case FlashTransferProgress.Connecting:
+                case FlashTransferProgress.Erasing:
+                case FlashTransferProgress.Flashing:
+                case FlashTransferProgress.Searching:
                     UpdateSpinner.IsEnabled = true;
                     break;
-                case FlashTransferProgress.StageTransferFinished:
-                case FlashTransferProgress.StageErasingError:
-                case FlashTransferProgress.ErrorNoHyperBoy:
-                case FlashTransferProgress.ErrorFileNotFound:
-                case FlashTransferProgress.ErrorLegacyFirmware:
-                case FlashTransferProgress.ErrorInvalidSavefile:
+                case FlashTransferProgress.Done:
+                case FlashTransferProgress.ConnectionError:
+                case FlashTransferProgress.NoHyperBoyFound:
+                case FlashTransferProgress.FileNotFound:
+                case FlashTransferProgress.LegacyFirmware:
+                case FlashTransferProgress.InvalidSaveFile:
                     UpdateSpinner.IsEnabled = false;
                     break;
             }
@@ -110,19 +110,19 @@ namespace HyperBoyFlasher.SaveFileSender.Control
         {
             switch (state)
             {
-                case FlashTransferProgress.StageConnecting:
-                case FlashTransferProgress.StageErasing:
-                case FlashTransferProgress.StageTransferring:
-                case FlashTransferProgress.StageSearchingHyperBoy:
+                case FlashTransferProgress.Connecting:
+                case FlashTransferProgress.Erasing:
+                case FlashTransferProgress.Flashing:
+                case FlashTransferProgress.Searching:
                     ButtonSendSaveFile.IsEnabled = false;
                     ButtonCancel.IsEnabled = false;
                     break;
-                case FlashTransferProgress.StageTransferFinished:
-                case FlashTransferProgress.StageErasingError:
-                case FlashTransferProgress.ErrorNoHyperBoy:
-                case FlashTransferProgress.ErrorFileNotFound:
-                case FlashTransferProgress.ErrorLegacyFirmware:
-                case FlashTransferProgress.ErrorInvalidSavefile:
+                case FlashTransferProgress.Done:
+                case FlashTransferProgress.ConnectionError:
+                case FlashTransferProgress.NoHyperBoyFound:
+                case FlashTransferProgress.FileNotFound:
+                case FlashTransferProgress.LegacyFirmware:
+                case FlashTransferProgress.InvalidSaveFile:
                     ButtonSendSaveFile.IsEnabled = true;
                     ButtonCancel.IsEnabled = true;
                     break;
@@ -130,25 +130,25 @@ namespace HyperBoyFlasher.SaveFileSender.Control
         }
         
         /// <summary>
-        /// The percentage is shown only during StageTransferring, when percentage updates are
+        /// The percentage is shown only during Flashing, when percentage updates are
         /// meaningful.
         /// </summary>
         private void UpdatePercentage(FlashTransferProgress state)
         {
             switch (state)
             {
-                case FlashTransferProgress.StageErasing:
-                case FlashTransferProgress.StageTransferFinished:
-                case FlashTransferProgress.StageErasingError:
-                case FlashTransferProgress.StageConnecting:
-                case FlashTransferProgress.StageSearchingHyperBoy:
-                case FlashTransferProgress.ErrorNoHyperBoy:
-                case FlashTransferProgress.ErrorFileNotFound:
-                case FlashTransferProgress.ErrorLegacyFirmware:
-                case FlashTransferProgress.ErrorInvalidSavefile:
+                case FlashTransferProgress.Erasing:
+                case FlashTransferProgress.Done:
+                case FlashTransferProgress.ConnectionError:
+                case FlashTransferProgress.Connecting:
+                case FlashTransferProgress.Searching:
+                case FlashTransferProgress.NoHyperBoyFound:
+                case FlashTransferProgress.FileNotFound:
+                case FlashTransferProgress.LegacyFirmware:
+                case FlashTransferProgress.InvalidSaveFile:
                     TextBlockTransferPercent.Visibility = Visibility.Hidden;
                     break;
-                case FlashTransferProgress.StageTransferring:
+                case FlashTransferProgress.Flashing:
                     TextBlockTransferPercent.Visibility = Visibility.Visible;
                     break;
             }
@@ -160,34 +160,34 @@ namespace HyperBoyFlasher.SaveFileSender.Control
 
             switch (state)
             {
-                case FlashTransferProgress.StageSearchingHyperBoy:
+                case FlashTransferProgress.Searching:
                     text = HyperBoyFlasher.Properties.Resources.Text_SearchingForHyperBoy;
                     break;
-                case FlashTransferProgress.StageErasing:
+                case FlashTransferProgress.Erasing:
                     text = HyperBoyFlasher.Properties.Resources.Text_Erasing;
                     break;
-                case FlashTransferProgress.StageConnecting:
+                case FlashTransferProgress.Connecting:
                     text = HyperBoyFlasher.Properties.Resources.Text_Connecting;
                     break;
-                case FlashTransferProgress.StageTransferring:
+                case FlashTransferProgress.Flashing:
                     text = HyperBoyFlasher.Properties.Resources.Text_Sending;
                     break;
-                case FlashTransferProgress.StageTransferFinished:
+                case FlashTransferProgress.Done:
                     text = HyperBoyFlasher.Properties.Resources.Text_Done;
                     break;
-                case FlashTransferProgress.StageErasingError:
+                case FlashTransferProgress.ConnectionError:
                     text = HyperBoyFlasher.Properties.Resources.Text_ConnectionError;
                     break;
-                case FlashTransferProgress.ErrorNoHyperBoy:
+                case FlashTransferProgress.NoHyperBoyFound:
                     text = HyperBoyFlasher.Properties.Resources.Text_NoHyperBoyFound;
                     break;
-                case FlashTransferProgress.ErrorFileNotFound:
+                case FlashTransferProgress.FileNotFound:
                     text = HyperBoyFlasher.Properties.Resources.Text_FileNotFound;
                     break;
-                case FlashTransferProgress.ErrorLegacyFirmware:
+                case FlashTransferProgress.LegacyFirmware:
                     text = HyperBoyFlasher.Properties.Resources.Text_LegacyFirmware;
                     break;
-                case FlashTransferProgress.ErrorInvalidSavefile:
+                case FlashTransferProgress.InvalidSaveFile:
                     text = HyperBoyFlasher.Properties.Resources.Text_InvalidSaveFile;
                     break;
             }

@@ -42,7 +42,7 @@ namespace HyperBoyFlasher.SaveFileSender.Service
         /// </summary>
         public async void SendSaveFile(string filePath)
         {
-            _flashTransferCallback.FlashTransferProgressChanged(FlashTransferProgress.StageSearchingHyperBoy);
+            _flashTransferCallback.FlashTransferProgressChanged(FlashTransferProgress.Searching);
 
             // Card search runs first, so a missing card is reported even when the file is also
             // missing.
@@ -53,11 +53,11 @@ namespace HyperBoyFlasher.SaveFileSender.Service
             }
             else if(card == null)
             {
-                _flashTransferCallback.FlashTransferProgressChanged(FlashTransferProgress.ErrorNoHyperBoy);
+                _flashTransferCallback.FlashTransferProgressChanged(FlashTransferProgress.NoHyperBoyFound);
             }
             else
             {
-                _flashTransferCallback.FlashTransferProgressChanged(FlashTransferProgress.ErrorFileNotFound);
+                _flashTransferCallback.FlashTransferProgressChanged(FlashTransferProgress.FileNotFound);
             }
         }
 
@@ -76,9 +76,9 @@ namespace HyperBoyFlasher.SaveFileSender.Service
             FlashCard result = null;
             await Task.Run(() =>
             {
-                // Picks the first detected card of type Supercard; others are ignored and none
-                // found leaves the result null.
-                result = _flashCardDetector.DetectFlashCards(false).FirstOrDefault(x => x.CardCardType == FlashCardType.Supercard);
+                // Picks the first detected card of type Gbfc, the HyperBoy; others are ignored and
+                // none found leaves the result null.
+                result = _flashCardDetector.DetectFlashCards(false).FirstOrDefault(x => x.CardCardType == FlashCardType.Gbfc);
             });
             return result;
         }

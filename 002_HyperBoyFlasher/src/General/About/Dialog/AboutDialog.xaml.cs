@@ -24,19 +24,19 @@ namespace HyperBoyFlasher.General.About.Dialog
 
         private void SetAlnozaInfo()
         {
-            TextBlockUtil.AddTextWithHyperlink(Resources.Text_Patreon, "https://support.example/projects", "Patreon", TextBlockHyperAlnozaInfo);
+            TextBlockUtil.AddTextWithHyperlink(Properties.Resources.Text_Patreon, "https://support.example/projects", "Patreon", TextBlockHyperAlnozaInfo);
         }
 
         private void SetHyperFlashInfo()
         {
-            TextBlockUtil.AddTextWithHyperlink(Resources.Text_HBInfo, "https://shop.example/product-page/hyperboy-32mbit-flashcart", "shop.example", TextBlockHyperFlasherInfo);
+            TextBlockUtil.AddTextWithHyperlink(Properties.Resources.Text_HBInfo, "https://shop.example/product-page/hyperboy-32mbit-flashcart", "shop.example", TextBlockHyperFlasherInfo);
 
         }
 
         private void SetVersion()
         {
             // Version can be null, in which case only the label is shown.
-            TextBlockVersion.Text = Resources.Text_Version + Assembly.GetExecutingAssembly().GetName().Version?.ToString();
+            TextBlockVersion.Text = Properties.Resources.Text_Version + Assembly.GetExecutingAssembly().GetName().Version?.ToString();
         }
 
         /// <summary>

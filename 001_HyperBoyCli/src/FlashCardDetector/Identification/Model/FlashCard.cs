@@ -1,0 +1,8 @@
+namespace FlashCardDetector.Identification.Model
+{
+    public class FlashCard
+    {
+        public string ComPort { get; set; }
+        public FlashCardType CardCardType { get; set; }
+    }
+}
