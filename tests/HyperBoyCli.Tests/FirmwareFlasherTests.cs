@@ -18,7 +18,7 @@ namespace HyperBoyCli.Tests
             _firmwareFlasherService.RegisterFlashStateChangedCallback(this);
         }
 
-        public void OnFlashSateChanged(FirmwareUpdateState updateState)
+        void IFlashStateChangedCallback.OnFlashSateChanged(FirmwareUpdateState updateState)
         {
             _states.Add(updateState);
         }
