@@ -1,5 +1,9 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
+using HyperBoyCli.FlashTransfer.Model;
+using HyperBoyCli.FlashTransfer.Service;
+using HyperBoyCli.Serial.Service;
 using Xunit;
 
 namespace HyperBoyCli.Tests
@@ -15,6 +19,23 @@ namespace HyperBoyCli.Tests
             var output = DeviceStandIn.RunHbcli("-f", device.WriteFile("game.vb", rom), "-p", device.PortPath);
 
             Assert.Contains("> Flashing... #################### done!", output);
+            Assert.Equal(rom, File.ReadAllBytes(device.RomPath));
+        }
+
+        [Fact]
+        public void FlashReportsItsStagesAndPercentagesWithoutExiting()
+        {
+            using var device = new DeviceStandIn();
+            var rom = DeviceStandIn.RandomBytes(16384);
+            var progress = new ProgressRecorder();
+            var service = new FlashTransferService(new SerialConnectionService());
+            service.RegisterFlashTransferCallback(progress);
+
+            service.SendFile(device.WriteFile("game.vb", rom), device.PortPath, false, true, false);
+
+            Assert.True(SpinWait.SpinUntil(() => progress.States.Contains(FlashTransferProgress.Done), 30000));
+            Assert.Equal(new[] {FlashTransferProgress.Connecting, FlashTransferProgress.Erasing, FlashTransferProgress.Flashing}, progress.States.Distinct().Take(3));
+            Assert.Equal(new[] {0, 33, 66, 100}, progress.Percentages);
             Assert.Equal(rom, File.ReadAllBytes(device.RomPath));
         }
 
