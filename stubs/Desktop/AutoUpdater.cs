@@ -17,6 +17,7 @@ namespace AutoUpdaterDotNET
         public string CurrentVersion { get; set; }
         public Version InstalledVersion { get; set; }
         public string DownloadURL { get; set; }
+        public Exception Error { get; set; }
     }
 
     public static class AutoUpdater
@@ -34,7 +35,7 @@ namespace AutoUpdaterDotNET
 
         /// <summary>
         /// Raises CheckForUpdateEvent on the calling thread's dispatcher; a feed that can't be read
-        /// gives no update.
+        /// gives no update and the Error.
         /// </summary>
         public static void Start(string appCast)
         {
@@ -59,9 +60,10 @@ namespace AutoUpdaterDotNET
                 args.DownloadURL = feed.Element("url").Value.Trim();
                 args.IsUpdateAvailable = new Version(args.CurrentVersion) > args.InstalledVersion;
             }
-            catch (Exception)
+            catch (Exception exception)
             {
                 args.IsUpdateAvailable = false;
+                args.Error = exception;
             }
 
             dispatcher.BeginInvoke(new Action(() => CheckForUpdateEvent?.Invoke(args)));

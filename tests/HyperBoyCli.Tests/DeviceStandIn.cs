@@ -18,12 +18,18 @@ namespace HyperBoyCli.Tests
         public string RomPath => PortPath + ".rom";
         public string SaveRamPath => PortPath + ".sram";
 
-        public DeviceStandIn(string firmwareVersion = "2.0", byte[] saveRam = null)
+        public DeviceStandIn(string firmwareVersion = "2.0", byte[] saveRam = null, string replyToLose = null)
         {
             Folder = Directory.CreateTempSubdirectory("hyperboy").FullName;
             if (saveRam != null)
             {
                 File.WriteAllBytes(SaveRamPath, saveRam);
+            }
+
+            if (replyToLose != null)
+            {
+                LossyLink.StartDevice(PortPath, firmwareVersion, replyToLose);
+                return;
             }
 
             _process = Process.Start(new ProcessStartInfo("dotnet", new[] {BuiltFile("HyperBoyDevice.dll"), PortPath, firmwareVersion})
@@ -47,6 +53,11 @@ namespace HyperBoyCli.Tests
 
         public static string RunHbcli(params string[] args)
         {
+            return RunHbcli(out _, args);
+        }
+
+        public static string RunHbcli(out int exitCode, params string[] args)
+        {
             var command = string.Join(" ", new[] {"dotnet", BuiltFile("hbcli.dll")}.Concat(args).Select(x => "'" + x + "'"));
             using var process = Process.Start(new ProcessStartInfo("script", new[] {"-qec", command, "/dev/null"})
             {
@@ -57,8 +68,10 @@ namespace HyperBoyCli.Tests
             if (!process.WaitForExit(120000))
             {
                 process.Kill(true);
+                process.WaitForExit();
             }
 
+            exitCode = process.ExitCode;
             return output.Result;
         }
 
@@ -76,8 +89,8 @@ namespace HyperBoyCli.Tests
 
         public void Dispose()
         {
-            _process.Kill(true);
-            _process.WaitForExit();
+            _process?.Kill(true);
+            _process?.WaitForExit();
             Directory.Delete(Folder, true);
         }
     }

@@ -16,9 +16,21 @@ namespace HyperBoyCli.Tests
             using var device = new DeviceStandIn();
             var rom = DeviceStandIn.RandomBytes(8192).Concat(Enumerable.Repeat((byte) 0xFF, 4096)).Concat(DeviceStandIn.RandomBytes(5120)).ToArray();
 
-            var output = DeviceStandIn.RunHbcli("-f", device.WriteFile("game.vb", rom), "-p", device.PortPath);
+            var output = DeviceStandIn.RunHbcli(out var exitCode, "-f", device.WriteFile("game.vb", rom), "-p", device.PortPath);
 
             Assert.Contains("> Flashing... #################### done!", output);
+            Assert.Equal(rom, File.ReadAllBytes(device.RomPath));
+            Assert.Equal(0, exitCode);
+        }
+
+        [Fact]
+        public void LostPageReplyIsRetried()
+        {
+            using var device = new DeviceStandIn(replyToLose: "<!FLB!>");
+            var rom = DeviceStandIn.RandomBytes(8192);
+
+            DeviceStandIn.RunHbcli("-f", device.WriteFile("game.vb", rom), "-p", device.PortPath);
+
             Assert.Equal(rom, File.ReadAllBytes(device.RomPath));
         }
 

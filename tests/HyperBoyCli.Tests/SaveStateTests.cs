@@ -17,9 +17,21 @@ namespace HyperBoyCli.Tests
             using var device = new DeviceStandIn();
             var save = DeviceStandIn.RandomBytes(32768);
 
-            var output = DeviceStandIn.RunHbcli("-ss", device.WriteFile("save.sr", save), "-p", device.PortPath);
+            var output = DeviceStandIn.RunHbcli(out var exitCode, "-ss", device.WriteFile("save.sr", save), "-p", device.PortPath);
 
             Assert.Contains("> All done!", output);
+            Assert.Equal(save, File.ReadAllBytes(device.SaveRamPath));
+            Assert.Equal(0, exitCode);
+        }
+
+        [Fact]
+        public void LostIdentifyReplyIsAskedForAgain()
+        {
+            using var device = new DeviceStandIn(replyToLose: "<!IHB_2.0!>");
+            var save = DeviceStandIn.RandomBytes(32768);
+
+            DeviceStandIn.RunHbcli("-ss", device.WriteFile("save.sr", save), "-p", device.PortPath);
+
             Assert.Equal(save, File.ReadAllBytes(device.SaveRamPath));
         }
 
@@ -54,9 +66,10 @@ namespace HyperBoyCli.Tests
             var saveRam = DeviceStandIn.RandomBytes(32768);
             using var device = new DeviceStandIn(saveRam: saveRam);
 
-            var output = DeviceStandIn.RunHbcli("-ss", device.WriteFile("save.sr", new byte[65536]), "-p", device.PortPath);
+            var output = DeviceStandIn.RunHbcli(out var exitCode, "-ss", device.WriteFile("save.sr", new byte[65536]), "-p", device.PortPath);
 
             Assert.Contains("> Error: Invalid savefile.", output);
+            Assert.Equal(1, exitCode);
             Assert.Equal(saveRam, File.ReadAllBytes(device.SaveRamPath));
         }
 
@@ -79,9 +92,10 @@ namespace HyperBoyCli.Tests
         {
             using var device = new DeviceStandIn(saveRam: DeviceStandIn.RandomBytes(32768));
 
-            var output = DeviceStandIn.RunHbcli("-sc", "-p", device.PortPath);
+            var output = DeviceStandIn.RunHbcli(out var exitCode, "-sc", "-p", device.PortPath);
 
             Assert.Contains("> All done!", output);
+            Assert.Equal(0, exitCode);
             Assert.Equal(new byte[32768], File.ReadAllBytes(device.SaveRamPath));
         }
 
@@ -104,9 +118,10 @@ namespace HyperBoyCli.Tests
             var saveRam = DeviceStandIn.RandomBytes(32768);
             using var device = new DeviceStandIn(saveRam: saveRam);
 
-            DeviceStandIn.RunHbcli("-sr", device.PathOf("received.sr"), "-p", device.PortPath);
+            DeviceStandIn.RunHbcli(out var exitCode, "-sr", device.PathOf("received.sr"), "-p", device.PortPath);
 
             Assert.Equal(saveRam, File.ReadAllBytes(device.PathOf("received.sr")));
+            Assert.Equal(0, exitCode);
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Timers;
 using FlashCardDetector.Util;
@@ -121,9 +122,15 @@ namespace HyperBoyCli.FlashTransfer.Service
             _checkResponseTimer.Stop();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void _checkResponseTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            // Runs on a thread-pool thread, so the retry can race with OnSerialDataReceived.
+            // Runs on a thread-pool thread, one at a time with OnSerialDataReceived; a reply handled
+            // meanwhile has armed the timer again for the next command, so this elapse is stale.
+            if (_checkResponseTimer.Enabled)
+            {
+                return;
+            }
             StopResponseTimer();
             _missingResponses++;
             // Each missed reply resends the last command and counts toward Missing Responses in
@@ -331,16 +338,15 @@ namespace HyperBoyCli.FlashTransfer.Service
             StopStopwatch();
             PrintBenchmark();
             _currentTransferFile = null;
-            ExitIfNeeded();
+            ExitIfNeeded(0);
         }
 
-        private void ExitIfNeeded()
+        private void ExitIfNeeded(int exitCode = 1)
         {
             _serialConnectionService.Disconnect();
             if (_exitWhenDone)
             {
-                // Exit code is 1 on success and on failure alike.
-                Environment.Exit(1);
+                Environment.Exit(exitCode);
             }
         }
 
@@ -391,8 +397,10 @@ namespace HyperBoyCli.FlashTransfer.Service
         private void SendPage()
         {
             var bytes = _currentTransferFile.GetCurrentPageBytes();
-            // Raw page bytes arm no response timer, so a lost page reply is never retried.
             _serialConnectionService.SendBytes(bytes);
+            // A lost page reply times out and the retry resends the page index, so the page
+            // follows again.
+            StartResponseTimer(2000);
         }
 
         private void SendSerialCommand(string command, int timeout)
@@ -402,6 +410,7 @@ namespace HyperBoyCli.FlashTransfer.Service
             StartResponseTimer(timeout);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void OnSerialDataReceived(string data)
         {
             LogVerbose(data);

@@ -79,7 +79,7 @@ namespace HyperBoyCli.SaveStateTransfer.Service
             Connect();
             StartClearIfConnected();
 
-            ExitIfNeeded();
+            ExitIfNeeded(0);
         }
 
         private void Connect()
@@ -152,17 +152,19 @@ namespace HyperBoyCli.SaveStateTransfer.Service
         }
 
         /// <summary>
-        /// Exits with code 1 whether or not the clear succeeded.
+        /// With exitWhenDone a failed clear has already exited with code 1 before StartClear's call
+        /// with 0.
         /// </summary>
-        private void ExitIfNeeded()
+        private void ExitIfNeeded(int exitCode = 1)
         {
             // Called after PrintBenchmark has already stopped the stopwatch; stopping it again is
             // harmless.
             StopStopwatch();
+            _serialConnectionService.Disconnect();
 
             if (_exitWhenDone)
             {
-                Environment.Exit(1);
+                Environment.Exit(exitCode);
             }
         }
 

@@ -126,7 +126,7 @@ namespace HyperBoyCli.SaveStateTransfer.Service
 
                 PrintBenchmark();
 
-                ExitIfNeeded();
+                ExitIfNeeded(0);
             }
             catch (TooManyRetriesException)
             {
@@ -247,15 +247,15 @@ namespace HyperBoyCli.SaveStateTransfer.Service
             }
         }
 
-        private void ExitIfNeeded()
+        private void ExitIfNeeded(int exitCode = 1)
         {
             StopStopwatch();
-            // Closes the port on every exit path; the exit code is 1 even on success.
+            // Closes the port on every exit path.
             _serialConnectionService.Disconnect();
 
             if (_exitWhenDone)
             {
-                Environment.Exit(1);
+                Environment.Exit(exitCode);
             }
         }
 

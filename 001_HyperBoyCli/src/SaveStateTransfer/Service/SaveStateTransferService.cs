@@ -120,13 +120,13 @@ namespace HyperBoyCli.SaveStateTransfer.Service {
                 ClearSaveState();
                 TransferFile();
                 PrintBenchmark();
-                ExitIfNeeded();
+                ExitIfNeeded(0);
             } catch (TooManyRetriesException) {
                 HandleProgressCallback(FlashTransferProgress.ConnectionError);
                 LogLine("\n> Error: HyperBoy did not respond");
                 ExitIfNeeded();
             } catch (FileNotFoundException) {
-                HandleProgressCallback(FlashTransferProgress.ConnectionError);
+                HandleProgressCallback(FlashTransferProgress.FileNotFound);
                 LogLine("\n> Error: File not found");
                 ExitIfNeeded();
             } catch (LegacyFirmwareException) {
@@ -269,13 +269,11 @@ namespace HyperBoyCli.SaveStateTransfer.Service {
             }
         }
         
-        private void ExitIfNeeded() {
+        private void ExitIfNeeded(int exitCode = 1) {
             StopStopwatch();
             _serialConnectionService.Disconnect();
             if (_exitWhenDone) {
-                // The process exits with code 1 on every path, whether the transfer succeeded or
-                // failed.
-                Environment.Exit(1);
+                Environment.Exit(exitCode);
             }
         }
         

@@ -193,10 +193,10 @@ namespace HyperBoyCli.Serial.Service
             try
             {
                 // Re-sends only when nothing at all came back; a partial reply ends the retries.
-                // At most MaxRetryCount (2) writes share one stopwatch, so the second attempt only
-                // gets whatever is left of the timeout.
+                // At most MaxRetryCount (2) writes, each given the whole timeout.
                 while (result == "" && trial < MaxRetryCount)
                 {
+                    stopwatch.Restart();
                     _serialPort.WriteLine(message);
                     while (ContainNoResponse(result) && stopwatch.ElapsedMilliseconds < timeout)
                     {

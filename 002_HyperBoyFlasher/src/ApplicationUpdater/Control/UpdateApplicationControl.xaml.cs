@@ -43,8 +43,7 @@ namespace HyperBoyFlasher.ApplicationUpdater.Control
         #region EVENT LISTENERS
 
         /// <summary>
-        /// Loaded can fire again if the control is re-added to a tree, which would start another
-        /// check and subscribe the handler a second time.
+        /// Loaded can fire again if the control is re-added to a tree, which starts another check.
         /// </summary>
         private void UpdateApplicationControl_OnLoaded(object sender, RoutedEventArgs e)
         {
@@ -64,18 +63,23 @@ namespace HyperBoyFlasher.ApplicationUpdater.Control
             AutoUpdater.ShowSkipButton = false;
 
             // Subscribing replaces AutoUpdater's own dialog, so this control must handle both
-            // outcomes itself.
+            // outcomes itself. The handler unsubscribes once the check has reported.
             AutoUpdater.CheckForUpdateEvent += AutoUpdater_CheckForUpdateEvent;
             AutoUpdater.Start(ApplicationInfoProto);
         }
 
         /// <summary>
-        /// Both outcomes leave Cancel enabled, so the user can always leave this screen after a
+        /// Every outcome leaves Cancel enabled, so the user can always leave this screen after a
         /// check.
         /// </summary>
         private void AutoUpdater_CheckForUpdateEvent(UpdateInfoEventArgs args)
         {
-            if (args.IsUpdateAvailable)
+            AutoUpdater.CheckForUpdateEvent -= AutoUpdater_CheckForUpdateEvent;
+            if (args.Error != null)
+            {
+                SetUpdateFailedStatus();
+            }
+            else if (args.IsUpdateAvailable)
             {
                 EnableUpdate(args);
             }
@@ -109,6 +113,19 @@ namespace HyperBoyFlasher.ApplicationUpdater.Control
             TextBlockStatus.Text = Properties.Resources.Text_Status + Properties.Resources.Text_NoUpdateAvailable;
         }
 
+        /// <summary>
+        /// Update stays enabled only when a check has found an update, so a failed download can be
+        /// tried again.
+        /// </summary>
+        private void SetUpdateFailedStatus()
+        {
+            UpdateSpinner.IsEnabled = false;
+            ButtonUpdateApplication.IsEnabled = _updateArgs != null;
+            ButtonCancel.IsEnabled = true;
+
+            TextBlockStatus.Text = Properties.Resources.Text_Status + Properties.Resources.Text_UpdateFailed;
+        }
+
         private void ButtonUpdateApplication_OnClick(object sender, RoutedEventArgs e)
         {
             // Guards a click before a check has reported an available update.
@@ -117,8 +134,7 @@ namespace HyperBoyFlasher.ApplicationUpdater.Control
                 return;
             }
 
-            // Both buttons stay disabled during the download; after a failure they are not
-            // re-enabled here.
+            // Both buttons stay disabled during the download; a failure enables them again.
             UpdateSpinner.IsEnabled = true;
             ButtonUpdateApplication.IsEnabled = false;
             ButtonCancel.IsEnabled = false;
@@ -132,16 +148,19 @@ namespace HyperBoyFlasher.ApplicationUpdater.Control
         {
             try
             {
-                // The program shuts down only when DownloadUpdate returns true; on false the
-                // status keeps saying the download is running.
+                // The program shuts down only when DownloadUpdate returns true.
                 if (AutoUpdater.DownloadUpdate(_updateArgs))
                 {
                     Application.Current.Shutdown();
                 }
+                else
+                {
+                    SetUpdateFailedStatus();
+                }
             }
             catch (Exception)
             {
-                TextBlockStatus.Text = Properties.Resources.Text_Status + Properties.Resources.Text_UpdateFailed;
+                SetUpdateFailedStatus();
             }
         }
 
