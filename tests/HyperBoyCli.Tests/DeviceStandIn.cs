@@ -6,8 +6,9 @@ using System.Linq;
 namespace HyperBoyCli.Tests
 {
     /// <summary>
-    /// Starts the HyperBoy stand-in from stubs/ on a port link in a temporary folder, and runs the
-    /// built hbcli against it as a user does: in a terminal (script), with its input kept open.
+    /// Starts the HyperBoy stand-in from stubs/ on a port link in a temporary folder (inside the
+    /// test, on a LossyLink, when a reply is to be lost), and runs the built hbcli against it as a
+    /// user does: in a terminal (script), with its input kept open.
     /// </summary>
     internal sealed class DeviceStandIn : IDisposable
     {
