@@ -28,7 +28,7 @@ namespace FlashCardDetector
 
                 if (firmwareVersion != null)
                 {
-                    flashCards.Add(new FlashCard {ComPort = comPort, CardCardType = FlashCardType.Gbfc});
+                    flashCards.Add(new FlashCard {ComPort = comPort, CardType = FlashCardType.Gbfc});
                 }
             }
 

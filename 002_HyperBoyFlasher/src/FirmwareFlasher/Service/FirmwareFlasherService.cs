@@ -54,7 +54,7 @@ namespace HyperBoyFlasher.FirmwareFlasher.Service
         public FlashCard SearchHyperBoy()
         {
             HandleStateChanged(FirmwareUpdateState.SearchingForHyperBoy);
-            var flashCard = _flashCardDetector.DetectFlashCards(false).FirstOrDefault(x => x.CardCardType == FlashCardType.Gbfc);
+            var flashCard = _flashCardDetector.DetectFlashCards(false).FirstOrDefault(x => x.CardType == FlashCardType.Gbfc);
             HandleStateChanged(flashCard != null ? FirmwareUpdateState.FoundHyperBoy : FirmwareUpdateState.NoHyperBoyFound);
             return flashCard;
         }

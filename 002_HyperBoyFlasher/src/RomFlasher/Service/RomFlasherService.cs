@@ -75,7 +75,7 @@ namespace HyperBoyFlasher.RomFlasher.Service
             FlashCard result = null;
 
             // Only the first Gbfc card is used; detection blocks, so it runs inside Task.Run.
-            await Task.Run(() => result = _flashCardDetector.DetectFlashCards(false).FirstOrDefault(x => x.CardCardType == FlashCardType.Gbfc));
+            await Task.Run(() => result = _flashCardDetector.DetectFlashCards(false).FirstOrDefault(x => x.CardType == FlashCardType.Gbfc));
 
             return result;
         }

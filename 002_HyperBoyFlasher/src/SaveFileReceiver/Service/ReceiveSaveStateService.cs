@@ -71,7 +71,7 @@ namespace HyperBoyFlasher.SaveFileReceiver.Service
 
             // Only the first Gbfc card counts; with several connected, the rest are ignored.
             // Detection blocks, so it runs inside Task.Run.
-            await Task.Run(() => result = _flashCardDetector.DetectFlashCards(false).FirstOrDefault(x => x.CardCardType == FlashCardType.Gbfc));
+            await Task.Run(() => result = _flashCardDetector.DetectFlashCards(false).FirstOrDefault(x => x.CardType == FlashCardType.Gbfc));
 
             return result;
         }

@@ -78,7 +78,7 @@ namespace HyperBoyFlasher.SaveFileSender.Service
             {
                 // Picks the first detected card of type Gbfc, the HyperBoy; others are ignored and
                 // none found leaves the result null.
-                result = _flashCardDetector.DetectFlashCards(false).FirstOrDefault(x => x.CardCardType == FlashCardType.Gbfc);
+                result = _flashCardDetector.DetectFlashCards(false).FirstOrDefault(x => x.CardType == FlashCardType.Gbfc);
             });
             return result;
         }

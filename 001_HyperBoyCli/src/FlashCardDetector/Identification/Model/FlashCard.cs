@@ -3,6 +3,6 @@ namespace FlashCardDetector.Identification.Model
     public class FlashCard
     {
         public string ComPort { get; set; }
-        public FlashCardType CardCardType { get; set; }
+        public FlashCardType CardType { get; set; }
     }
 }
