@@ -104,11 +104,10 @@ namespace HyperBoyCli.Cli.Service
             var port = GetValue(Options.Port, args);
             var filePath = GetValue(Options.FlashTransfer, args);
             var isVerbose = ContainsOption(Options.Verbose, args);
-            // The variable is true when -s is absent and is passed as useFastMode, so fast speed
-            // is the default.
-            var isSlow = !ContainsOption(Options.Slow, args);
+            // Fast speed is the default; -s turns it off.
+            var useFastMode = !ContainsOption(Options.Slow, args);
             
-            GetFlashTransferService().SendFile(filePath, port, isVerbose, isSlow, true);
+            GetFlashTransferService().SendFile(filePath, port, isVerbose, useFastMode, true);
         }
         
         private bool IsFlashTransferArgs(List<string> args)

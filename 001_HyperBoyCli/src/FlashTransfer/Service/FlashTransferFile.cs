@@ -68,10 +68,10 @@ namespace HyperBoyCli.FlashTransfer.Service {
         }
 
         /// <summary>
-        /// Returns true when the page matches in both arrays, despite the method's name. The
-        /// transferred array must be at least as long as FileBytes.
+        /// Returns true when the page matches in both arrays. The transferred array must be at
+        /// least as long as FileBytes.
         /// </summary>
-        public bool IsDataInPageDifferent(byte[] transferredFile, int page) {
+        public bool IsDataInPageEqual(byte[] transferredFile, int page) {
             var thisPage = GetPageBytes(page, FileBytes);
             var readPage = GetPageBytes(page, transferredFile);
             return thisPage.SequenceEqual(readPage);

@@ -63,7 +63,7 @@ namespace HyperBoyCli.SaveStateTransfer.Service {
             _isVerbose = isVerbose;
             PrintCurrentVersion();
             Clear();
-            StartReceive();
+            StartTransfer();
         }
 
         private void PrintCurrentVersion() {
@@ -83,7 +83,7 @@ namespace HyperBoyCli.SaveStateTransfer.Service {
             _lastProgress = 0;
         }
 
-        private void StartReceive() {
+        private void StartTransfer() {
             StartStopwatch();
             Connect();
             StartTransferIfConnected();
