@@ -16,7 +16,7 @@ namespace HyperBoyFlasher.ApplicationUpdater.Control
         /// <summary>
         /// Feed that AutoUpdater.Start reads to learn the latest version and where to download it.
         /// </summary>
-        private const string ApplicationInfoProto = "https://updates.example/hyperboy/application/hb-flasher-win-x64-info.xml";
+        private const string ApplicationInfoUrl = "https://updates.example/hyperboy/application/hb-flasher-win-x64-info.xml";
 
         #endregion
 
@@ -65,7 +65,7 @@ namespace HyperBoyFlasher.ApplicationUpdater.Control
             // Subscribing replaces AutoUpdater's own dialog, so this control must handle both
             // outcomes itself. The handler unsubscribes once the check has reported.
             AutoUpdater.CheckForUpdateEvent += AutoUpdater_CheckForUpdateEvent;
-            AutoUpdater.Start(ApplicationInfoProto);
+            AutoUpdater.Start(ApplicationInfoUrl);
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace HyperBoyFlasher.FirmwareUpdater.Service
         /// Lies beside the application's feed and has its shape: the newest firmware's version and
         /// url.
         /// </summary>
-        private const string FirmwareInfoProto = "https://updates.example/hyperboy/firmware/hb-firmware-info.xml";
+        private const string FirmwareInfoUrl = "https://updates.example/hyperboy/firmware/hb-firmware-info.xml";
 
         private static readonly HttpClient HttpClient = new HttpClient();
 
@@ -42,7 +42,7 @@ namespace HyperBoyFlasher.FirmwareUpdater.Service
                 FirmwareInfo firmwareInfo;
                 try
                 {
-                    var info = XDocument.Parse(HttpClient.GetStringAsync(FirmwareInfoProto).Result).Root;
+                    var info = XDocument.Parse(HttpClient.GetStringAsync(FirmwareInfoUrl).Result).Root;
                     firmwareInfo = new FirmwareInfo
                     {
                         Version = info.Element("version").Value.Trim(),
