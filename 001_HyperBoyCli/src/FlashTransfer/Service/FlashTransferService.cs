@@ -544,7 +544,7 @@ namespace HyperBoyCli.FlashTransfer.Service
             if (_currentTransferFile.State == FlashTransferState.WaitingForPageIndex)
             {
                 // Integer division; a single-page file (MaxPage 0) divides by 1 instead of zero.
-                var percentage = (int) (100 * _currentTransferFile.CurrentPage / Math.Max(1, _currentTransferFile.MaxPage));
+                var percentage = 100 * _currentTransferFile.CurrentPage / Math.Max(1, _currentTransferFile.MaxPage);
                 foreach (var callback in _flashTransferCallbacks)
                 {
                     callback.FlashTransferPercentageChanged(percentage);

@@ -193,8 +193,7 @@ namespace HyperBoyCli.SaveStateTransfer.Service
                 savData.Add(0);
             }
 
-            saveStateArray = savData.ToArray();
-            return saveStateArray;
+            return savData.ToArray();
         }
 
         private byte[] ReceiveSaveState()
